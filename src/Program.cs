@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using Wlniao;
-using Wlniao.Cache;
 using Wlniao.Dingtalk;
 using Wlniao.Flow;
 using Wlniao.Flow.Models;

@@ -17,7 +17,7 @@ public class Startup
     public void ConfigureServices(IServiceCollection services)
     {
         services.AddEntityFrameworkMySql().AddDbContext<Models.MyContext>();
-        services.AddMvc();
+        services.AddMvc(options => options.EnableEndpointRouting = false);
     }
 
     public void Configure(IApplicationBuilder app)

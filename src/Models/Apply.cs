@@ -96,7 +96,7 @@ namespace Models
         /// </summary>
         /// <param name="scheme">流程模板</param>
         /// <returns></returns>
-        public FlowInstance CreateFlow(FlowScheme scheme)
+        public FlowInstance CreateFlow(Wlniao.Flow.Models.FlowScheme scheme)
         {
             // Builds the approval instance linked back to this application through module "apply"
             // and module_id. The sync loop depends on both to find the application.

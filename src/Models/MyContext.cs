@@ -20,7 +20,7 @@ namespace Models
             {
                 connstr = DbConnectInfo.WLN_CONNSTR_MYSQL;
             }
-            optionsBuilder.UseMySql(connstr);
+            optionsBuilder.UseMySql(connstr, new MariaDbServerVersion(new System.Version(10, 5)));
         }
         /// <summary>
         /// 议题声明

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 using Wlniao.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using app.Models;
+using Models;
 using app.Business;
 
 namespace app.Controllers
@@ -134,6 +134,19 @@ namespace app.Controllers
                 ViewBag.UnixEnd = Wlniao.DateTools.GetUnix(ViewBag.MonthEnd);
                 return View();
             }
+        }
+        /// <summary>
+        /// 下载存储的文件
+        /// </summary>
+        public IActionResult download()
+        {
+            var root = Wlniao.IO.PathTool.Map(Wlniao.XServer.XStorage.Local.Path);
+            var path = Wlniao.IO.PathTool.Map(Wlniao.XServer.XStorage.Local.Path, GetRequest("path", ""));
+            if (!path.StartsWith(root + System.IO.Path.DirectorySeparatorChar) || !System.IO.File.Exists(path))
+            {
+                return NotFound();
+            }
+            return PhysicalFile(path, "application/octet-stream", GetRequest("title", System.IO.Path.GetFileName(path)));
         }
         protected Models.MyContext db = new Models.MyContext();
     }

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using app.Models;
+using Models;
 using Wlniao;
 using Wlniao.Text;
 using Wlniao.Dingtalk;
