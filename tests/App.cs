@@ -148,7 +148,7 @@ public class Browser
         return http.SendAsync(request).Result;
     }
 
-    public string Text(string path) => WebUtility.HtmlDecode(Get(path).Content.ReadAsStringAsync().Result);
+    public string Text(string path, string referer = null) => WebUtility.HtmlDecode(Get(path, referer).Content.ReadAsStringAsync().Result);
 
     /// <summary>Posts the fields to an action's method and answers its JSON.</summary>
     public JToken Call(string path, string method, object form = null, string query = "")
