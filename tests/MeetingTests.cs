@@ -37,8 +37,8 @@ public class MeetingTests
         var sooner = meeting("2026-12-18 14:00", "[\"u2\",\"u1\"]", 0);
         meeting("2026-12-19 10:00", "[\"u2\",\"u11\"]", 0);
         meeting("2026-12-17 10:00", "[\"u1\"]", 1);
-        App.Add(new Topic { id = Guid.NewGuid().ToString(), wkey = App.Wkey, meeting = later.id, participantnames = "甲,乙,丙,丁,戊,己", participantothers = "庚,辛" });
-        App.Add(new Topic { id = Guid.NewGuid().ToString(), wkey = App.Wkey, meeting = later.id, participantnames = "甲,,壬", participantothers = "癸,子" });
+        App.Add(new Topic { id = key + "-1", wkey = App.Wkey, meeting = later.id, participantnames = "甲,乙,丙,丁,戊,己", participantothers = "庚,辛" });
+        App.Add(new Topic { id = key + "-2", wkey = App.Wkey, meeting = later.id, participantnames = "甲,,壬", participantothers = "癸,子" });
         var u1 = Browser.Mobile("u1");
         Assert.Contains("/avatar/u1.png", u1.Text("/mobile/enter"));
         var mine = u1.Call("/mobile/enter", "load")["datas"].Where(d => ((string)d["id"]).StartsWith(key)).ToList();
