@@ -19,8 +19,7 @@ public static class App
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "wemeet-tests-" + Guid.NewGuid().ToString("N"));
     public static readonly string Outbox = Path.Combine(Folder, "outbox");
     public static readonly string Storage = Path.Combine(Folder, "storage");
-    static readonly Lazy<Uri> started = new Lazy<Uri>(Start);
-    public static Uri Base => started.Value;
+    public static readonly Uri Base = Start();
 
     static Uri Start()
     {
