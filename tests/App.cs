@@ -21,6 +21,9 @@ public static class App
     public static readonly string Storage = Path.Combine(Folder, "storage");
     public static readonly Uri Base = Start();
 
+    /// <summary>With a static constructor the fields above, the program's start included, come before any member of App.</summary>
+    static App() { }
+
     static Uri Start()
     {
         var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
