@@ -32,7 +32,7 @@ public class Program
                 var tmp = DateTools.GetUnix();
                 while (true)
                 {
-                    MyContext db = new MyContext();
+                    using MyContext db = new MyContext();
                     #region 议题同步
                     // tmp % 3 == 0 runs the topic sync once every three ticks, about every 1.5 s.
                     if (tmp % 3 == 0)
@@ -56,7 +56,17 @@ public class Program
                                         flow.sync = tmp;
                                         db.Add(Apply.SyncCreate(flow.id));
                                         db.Update(flow);
-                                        db.SaveChanges();
+                                        try
+                                        {
+                                            db.SaveChanges();
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            // Neither is kept: this instance stays unsynced for the
+                                            // next pass, and the rest of this pass goes on.
+                                            db.ChangeTracker.Clear();
+                                            Loger.Error("议题同步错误：" + ex.GetBaseException().Message);
+                                        }
                                     }
                                 }
                             }
@@ -76,6 +86,12 @@ public class Program
                             {
                                 var setting = db.Setting.Where(a => a.wkey == history.wkey).FirstOrDefault();
                                 var instance = db.FlowInstance.Where(a => a.id == history.instance_id && a.wkey == history.wkey).FirstOrDefault();
+                                if (setting == null || instance == null)
+                                {
+                                    // With no instance or tenant row there is nothing to tell; the
+                                    // rest of the notices still go out.
+                                    continue;
+                                }
                                 // A null description becomes an empty string, so the card still
                                 // gets one blank detail line.
                                 var descs = (string.IsNullOrEmpty(instance.description) ? "" : instance.description).SplitBy("\n");

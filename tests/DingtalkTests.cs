@@ -98,6 +98,7 @@ public class DingtalkTests
         FlowTransition notice(int state, int finish, string to) => App.Add(new FlowTransition { id = Guid.NewGuid().ToString(), wkey = App.Wkey, instance_id = instance.id, state = state, finish = finish, notice_userid = to });
         var rows = new[] { notice(0, 2, "u1"), notice(1, 1, "u1"), notice(2, 0, "u2"), notice(3, 1, "u1"), notice(0, 0, "u3") };
         var ghost = notice(0, 0, "ghost");
+        App.Add(new FlowTransition { id = Guid.NewGuid().ToString(), wkey = App.Wkey, instance_id = "missing", create = Wlniao.DateTools.GetUnix(), notice_userid = "u1" });
         App.Until(() => { using var db = new MyContext(); return rows.All(r => db.FlowTransition.Single(a => a.id == r.id).notice_time > 0); });
         var cards = App.Sent("corpmessage", "/mobile/flow/" + instance.id);
         Assert.Equal(new[] { "u1:您有议题申报已审批通过", "u1:您有议题申报已驳回终止", "u2:您有议题申报已驳回复审", "u1:您有议题申报已撤销", "u3:张一的申请需要您处理" }.OrderBy(a => a),
