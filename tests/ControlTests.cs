@@ -73,4 +73,23 @@ public class ControlTests
         Assert.Equal("新组织", app.Business.Context.GetDingCorpName(App.Wkey));
         Assert.Contains("暂无权", Browser.Mobile("u3").Text("/setting"));
     }
+
+    [Fact]
+    public void SettingCacheAnswersWhileItIsCleared()
+    {
+        App.EnsureSetting();
+        var end = DateTime.Now.AddSeconds(1);
+        var readers = Enumerable.Range(0, 4).Select(_ => Task.Run(() =>
+        {
+            var keys = new List<string>();
+            while (DateTime.Now < end) keys.Add(app.Business.Context.GetDingAppkey(App.Wkey));
+            return keys;
+        })).ToArray();
+        while (DateTime.Now < end)
+        {
+            app.Business.Context.Clear(App.Wkey);
+            app.Business.Context.Clear(null);
+        }
+        Assert.All(readers.SelectMany(r => r.Result), key => Assert.Equal("testkey", key));
+    }
 }

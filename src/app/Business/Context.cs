@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Wlniao;
@@ -11,36 +12,36 @@ namespace app.Business
     /// </summary>
     public class Context
     {
-        private static Dictionary<string, dynamic> setting = new Dictionary<string, dynamic>();
+        private static readonly ConcurrentDictionary<string, dynamic> setting = new ConcurrentDictionary<string, dynamic>();
 
         /// <summary>
         /// 清除缓存的配置参数
         /// </summary>
         public static void Clear(string wkey)
         {
-            // An empty or null wkey swaps in a fresh dictionary, dropping every tenant's entry at
-            // once.
+            // An empty or null wkey empties the dictionary, dropping every tenant's entry at once.
             if(string.IsNullOrEmpty(wkey))
             {
-                setting = new Dictionary<string, dynamic>();
+                setting.Clear();
             }
             else
             {
                 if (setting.ContainsKey(wkey))
                 {
-                    setting.Remove(wkey);
+                    setting.TryRemove(wkey, out _);
                 }
             }
         }
         /// <summary>
-        /// Reloads one tenant's row and stamps a new expiry one minute ahead. Returns false when
-        /// the database has no row for wkey, and then leaves any older cached entry in place.
+        /// Reloads one tenant's row and stamps a new expiry one minute ahead. Returns the new entry,
+        /// or null when the database has no row for wkey, and then leaves any older cached entry in place.
         /// </summary>
-        private static bool UpdateSetting(string wkey)
+        private static dynamic UpdateSetting(string wkey)
         {
             lock (setting)
             {
-                var s = new Models.MyContext().Setting.Where(a => a.wkey == wkey).FirstOrDefault();
+                using var db = new Models.MyContext();
+                var s = db.Setting.Where(a => a.wkey == wkey).FirstOrDefault();
                 if (s != null)
                 {
                     // The anonymous object is stored as dynamic, so the getters read organ,
@@ -54,10 +55,10 @@ namespace app.Business
                     {
                         setting.TryAdd(wkey, sdb);
                     }
-                    return true;
+                    return sdb;
                 }
             }
-            return false;
+            return null;
         }
         /// <summary>
         /// 获取钉钉企业Id
@@ -66,17 +67,18 @@ namespace app.Business
         {
             // A hit needs both a present key and an unexpired stamp; otherwise the row is read
             // again from the database on every call.
-            if (setting.ContainsKey(wkey) && setting[wkey].expire > DateTime.Now)
+            if (setting.TryGetValue(wkey, out var cached) && cached.expire > DateTime.Now)
             {
-                return setting[wkey].ding_corpid; // 直接返回cache中的值
+                return cached.ding_corpid; // 直接返回cache中的值
             }
             else
             {
                 // When no row exists, nothing is cached, so each later call for that wkey queries
                 // the database again.
-                if (UpdateSetting(wkey))
+                cached = UpdateSetting(wkey);
+                if (cached != null)
                 {
-                    return setting[wkey].ding_corpid; // 直接返回cache中的值
+                    return cached.ding_corpid; // 直接返回cache中的值
                 }
                 // An empty string here means no settings row exists for wkey.
                 return "";
@@ -87,15 +89,16 @@ namespace app.Business
         /// </summary>
         public static string GetDingCorpName(string wkey)
         {
-            if (setting.ContainsKey(wkey) && setting[wkey].expire > DateTime.Now)
+            if (setting.TryGetValue(wkey, out var cached) && cached.expire > DateTime.Now)
             {
-                return setting[wkey].organ; // 直接返回cache中的值
+                return cached.organ; // 直接返回cache中的值
             }
             else
             {
-                if (UpdateSetting(wkey))
+                cached = UpdateSetting(wkey);
+                if (cached != null)
                 {
-                    return setting[wkey].organ; // 直接返回cache中的值
+                    return cached.organ; // 直接返回cache中的值
                 }
                 return "";
             }
@@ -106,15 +109,16 @@ namespace app.Business
         /// </summary>
         public static string GetDingAppkey(string wkey)
         {
-            if (setting.ContainsKey(wkey) && setting[wkey].expire > DateTime.Now)
+            if (setting.TryGetValue(wkey, out var cached) && cached.expire > DateTime.Now)
             {
-                return setting[wkey].ding_appkey; // 直接返回cache中的值
+                return cached.ding_appkey; // 直接返回cache中的值
             }
             else
             {
-                if (UpdateSetting(wkey))
+                cached = UpdateSetting(wkey);
+                if (cached != null)
                 {
-                    return setting[wkey].ding_appkey; // 直接返回cache中的值
+                    return cached.ding_appkey; // 直接返回cache中的值
                 }
                 return "";
             }
@@ -125,15 +129,16 @@ namespace app.Business
         /// </summary>
         public static string GetDingSecret(string wkey)
         {
-            if (setting.ContainsKey(wkey) && setting[wkey].expire > DateTime.Now)
+            if (setting.TryGetValue(wkey, out var cached) && cached.expire > DateTime.Now)
             {
-                return setting[wkey].ding_secret; // 直接返回cache中的值
+                return cached.ding_secret; // 直接返回cache中的值
             }
             else
             {
-                if (UpdateSetting(wkey))
+                cached = UpdateSetting(wkey);
+                if (cached != null)
                 {
-                    return setting[wkey].ding_secret; // 直接返回cache中的值
+                    return cached.ding_secret; // 直接返回cache中的值
                 }
                 return "";
             }
