@@ -36,6 +36,15 @@ public class ControlTests
             db.Setting.RemoveRange(db.Setting.Where(a => a.wkey == App.Wkey));
             db.SaveChanges();
         }
+        Environment.SetEnvironmentVariable("WLN_ADMIN_PASSWORD", "chosen");
+        Assert.Equal("登录密码错误，请重新填写", (string)browser.Call("/login", "login", new { username = "super", password = Encryptor.Md5Encryptor32("111111", 3) })["message"]);
+        Environment.SetEnvironmentVariable("WLN_ADMIN_PASSWORD", null);
+        Assert.True((bool)browser.Call("/login", "login", new { username = "super", password = Encryptor.Md5Encryptor32("chosen", 3) })["success"]);
+        using (var db = new MyContext())
+        {
+            db.Setting.RemoveRange(db.Setting.Where(a => a.wkey == App.Wkey));
+            db.SaveChanges();
+        }
         App.EnsureSetting();
     }
 

@@ -82,7 +82,12 @@ public class DingtalkTests
         var key = App.Unique();
         File.WriteAllText(Path.Combine(App.Storage, "upload", key), "agenda");
         App.Add(new FileRecord { key = key, name = key + ".pdf" });
+        App.Add(new Apply { id = Guid.NewGuid().ToString(), wkey = App.Wkey, uid = "u1", files = "[{\"name\":\"" + key + ".pdf\",\"url\":\"/upload/" + key + "\"}]" });
+        var foreign = App.Add(new FileRecord { key = App.Unique(), name = "other.pdf", media_id = "@other" });
+        App.Add(new Apply { id = Guid.NewGuid().ToString(), wkey = "other", uid = "x", files = "[{\"name\":\"other.pdf\",\"url\":\"/upload/" + foreign.key + "\"}]" });
         var u1 = Browser.Mobile("u1");
+        Assert.False((bool)u1.Call("/mobile/apply", "upload", new { foreign.key })["success"]);
+        Assert.False((bool)u1.Call("/mobile/apply", "send", new { foreign.key })["success"]);
         var media = (string)u1.Call("/mobile/apply", "upload", new { key })["media_id"];
         Assert.Equal(media, (string)u1.Call("/mobile/apply", "upload", new { key })["media_id"]);
         Assert.Single(App.Sent("upload", key + ".pdf"));

@@ -150,6 +150,16 @@ public class FlowTests
     }
 
     [Fact]
+    public void OnlyTheFlowsUsersSeeItsHistoryAndWhoIsNext()
+    {
+        var id = Started("big10").id;
+        Assert.Equal("发起申请", (string)Browser.Mobile("big10").Call("/mobile/flow/" + id, "history", new { id }).First()["title"]);
+        Assert.Empty(Browser.Mobile("big1").Call("/mobile/flow/" + id, "history", new { id }));
+        var unassigned = App.Add(new FlowInstance { id = Guid.NewGuid().ToString(), wkey = App.Wkey, title = "待指定", create_uid = "u1", previous_uidlist = ",u2,", activity_uidlist = "" });
+        Assert.Equal("等待张一处理", (string)Browser.Mobile("u2").Call("/mobile/flow/" + unassigned.id, "body", new { unassigned.id })["status_desc"]);
+    }
+
+    [Fact]
     public void OnlyTheCreatorCancels()
     {
         var id = Started("u2").id;

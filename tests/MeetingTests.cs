@@ -76,10 +76,11 @@ public class MeetingTests
         var meeting = App.Add(new Meeting { id = App.Unique(), wkey = App.Wkey, title = "周例会" });
         App.Add(new Topic { id = meeting.id + "-1", wkey = App.Wkey, meeting = meeting.id, title = "第一项", files = "[{\"name\":\"a.doc\",\"url\":\"/upload/a\"}]" });
         App.Add(new Topic { id = meeting.id + "-2", wkey = App.Wkey, meeting = meeting.id, title = "第二项", files = "[]" });
+        App.Add(new Topic { id = meeting.id + "-3", wkey = App.Wkey, meeting = meeting.id, title = "第三项", files = null });
         var u1 = Browser.Mobile("u1");
         Assert.Equal(HttpStatusCode.OK, u1.Get("/mobile/meet/" + meeting.id).StatusCode);
         var body = u1.Call("/mobile/meet/" + meeting.id, "body", new { id = meeting.id });
-        Assert.Equal(new[] { "1:第一项:1", "2:第二项:0" }, body["topics"].Select(t => t["serial"] + ":" + t["title"] + ":" + t["files"].Count()));
+        Assert.Equal(new[] { "1:第一项:1", "2:第二项:0", "3:第三项:0" }, body["topics"].Select(t => t["serial"] + ":" + t["title"] + ":" + t["files"].Count()));
         Assert.Equal("您查看的记录无效", (string)u1.Call("/mobile/meet/x", "body", new { id = "x" })["message"]);
     }
 

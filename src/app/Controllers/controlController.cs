@@ -18,7 +18,7 @@ namespace app.Controllers
         [Route("")]
         public IActionResult index()
         {
-            Models.MyContext db = new Models.MyContext();
+            using Models.MyContext db = new Models.MyContext();
             var info = db.Setting.Where(a => a.wkey == _wkey).FirstOrDefault();
             if (info == null)
             {
@@ -47,7 +47,7 @@ namespace app.Controllers
                 {
                     return Json(new { message = "登录密码未填写，请填写" });
                 }
-                var db = new Models.MyContext();
+                using var db = new Models.MyContext();
                 var setting = db.Setting.Where(a => a.wkey == _wkey).FirstOrDefault();
                 if (setting == null)
                 {
@@ -56,7 +56,7 @@ namespace app.Controllers
                         wkey = wkey.wkey,
                         organ = "XXX组织机构",
                         manager = "super",
-                        password = Encryptor.Md5Encryptor32("111111", 3),
+                        password = Encryptor.Md5Encryptor32(Environment.GetEnvironmentVariable("WLN_ADMIN_PASSWORD") ?? "111111", 3),
                         create = DateTools.GetUnix()
                     };
                     db.Add(setting);
@@ -74,13 +74,13 @@ namespace app.Controllers
                 setting.prevlogin = setting.lastlogin;
                 setting.lastlogin = DateTools.GetUnix();
                 db.Update(setting);
-                db.SaveChangesAsync();
+                db.SaveChanges();
                 Response.Cookies.Append("session", Wlniao.Encryptor.AesEncrypt((string.IsNullOrEmpty(setting.binduserid) ? setting.manager : setting.binduserid) + "###" + (DateTools.GetUnix() + 180 * 24 * 3600), "SESSION_KEY_PLACEHOLDER", ""));
                 return Json(new { success = true, message = "管理登录成功，正在跳转" });
             }
             else if (action == "qrtoken")
             {
-                Models.MyContext db = new Models.MyContext();
+                using Models.MyContext db = new Models.MyContext();
                 var code = PostRequest("code", "");
                 var user = string.IsNullOrEmpty(code) ? null : db.Account.Where(a => a.qrtoken == code && a.wkey == _wkey).FirstOrDefault();
                 if (user == null || string.IsNullOrEmpty(user.userid))
@@ -113,7 +113,7 @@ namespace app.Controllers
         [Route("setting")]
         public IActionResult setting()
         {
-            Models.MyContext db = new Models.MyContext();
+            using Models.MyContext db = new Models.MyContext();
             var info = db.Setting.Where(a => a.wkey == _wkey).FirstOrDefault();
             if (info == null || (info.manager != _sid && _sid != info.binduserid))
             {
@@ -217,7 +217,7 @@ namespace app.Controllers
         {
             if (method == "pager")
             {
-                Models.MyContext db = new Models.MyContext();
+                using Models.MyContext db = new Models.MyContext();
                 long now = DateTools.GetUnix();
                 Pager<dynamic> ret = new Pager<dynamic>()
                 {
@@ -255,7 +255,7 @@ namespace app.Controllers
             else if (method == "del")
             {
                 var id = PostRequest("id", "");
-                Models.MyContext db = new Models.MyContext();
+                using Models.MyContext db = new Models.MyContext();
                 var item = db.FlowScheme.Where(a => a.id == id && a.wkey == _wkey).FirstOrDefault();
                 if (item == null)
                 {
@@ -276,7 +276,7 @@ namespace app.Controllers
         {
             if (method == "save")
             {
-                Models.MyContext db = new Models.MyContext();
+                using Models.MyContext db = new Models.MyContext();
                 var post = GetPostString();
                 if (string.IsNullOrEmpty(post))
                 {
@@ -349,7 +349,7 @@ namespace app.Controllers
                 //准备加载流程设计
                 var id = GetRequest("id", "");
                 var code = GetRequest("code", "");
-                Models.MyContext db = new Models.MyContext();
+                using Models.MyContext db = new Models.MyContext();
                 if (string.IsNullOrEmpty(id) && string.IsNullOrEmpty(code))
                 {
                     return Json(new { message = "请指定id或code" });

@@ -26,7 +26,7 @@ namespace app.Controllers
         {
             if (method == "pager")
             {
-                MyContext db = new MyContext();
+                using MyContext db = new MyContext();
                 var now = Wlniao.DateTools.GetUnix();
                 var ret = new Pager<object>();
                 ret.page = GetRequestInt("page");
@@ -149,5 +149,10 @@ namespace app.Controllers
             return PhysicalFile(path, "application/octet-stream", GetRequest("title", System.IO.Path.GetFileName(path)));
         }
         protected Models.MyContext db = new Models.MyContext();
+        protected override void Dispose(bool disposing)
+        {
+            db.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

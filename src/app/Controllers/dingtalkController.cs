@@ -35,7 +35,8 @@ namespace app.Controllers
             // strings, and only the timestamp and nonce carry values.
             if (UserAgent.ToLower().Contains("dingtalk"))
             {
-                var cfg = new MyContext().Setting.Where(a => a.wkey == wkey.wkey).FirstOrDefault();
+                using var db = new MyContext();
+                var cfg = db.Setting.Where(a => a.wkey == wkey.wkey).FirstOrDefault();
                 if (cfg != null)
                 {
                     corpid = cfg.ding_corpid;

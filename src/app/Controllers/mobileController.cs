@@ -21,6 +21,11 @@ namespace app.Controllers
     public class mobileController : AuthController
     {
         protected MyContext db = new MyContext();
+        protected override void Dispose(bool disposing)
+        {
+            db.Dispose();
+            base.Dispose(disposing);
+        }
 
         public IActionResult enter()
         {
@@ -143,7 +148,7 @@ namespace app.Controllers
                     }
                     else
                     {
-                        status = "等待" + app.Business.User.GetName(row.wkey, row.activity_uidlist.SplitBy()[0]) + "处理";
+                        status = "等待" + app.Business.User.GetName(row.wkey, row.activity_uidlist.SplitBy().FirstOrDefault() ?? row.create_uid) + "处理";
                     }
                 }
                 else
@@ -353,7 +358,7 @@ namespace app.Controllers
                 string id = PostRequest("id");
                 var datas = new List<object>();
                 var row = string.IsNullOrEmpty(id) ? null : db.FlowInstance.Where(a => a.id == id && a.wkey == _wkey).FirstOrDefault();
-                if (row != null && (row.create_uid + "," + row.previous_uidlist + "," + row.activity_uidlist).Contains(_sid))
+                if (row != null && ("," + row.create_uid + "," + row.previous_uidlist + "," + row.activity_uidlist + ",").Contains("," + _sid + ","))
                 {
                     bool finish = false;
                     var transs = db.FlowTransition.Where(a => a.instance_id == id && a.wkey == _wkey).OrderBy(a => a.create).ToList();
@@ -582,7 +587,7 @@ namespace app.Controllers
             if (method == "send")
             {
                 string key = PostRequest("key");
-                var file = string.IsNullOrEmpty(key) ? null : db.FileRecord.Where(a => a.key == key).FirstOrDefault();
+                var file = string.IsNullOrEmpty(key) ? null : db.FileRecord.Where(a => a.key == key && (db.Apply.Any(p => p.wkey == _wkey && p.files.Contains("/" + key + "\"")) || db.Topic.Any(t => t.wkey == _wkey && t.files.Contains("/" + key + "\"")))).FirstOrDefault();
                 if (file != null && !string.IsNullOrEmpty(file.media_id))
                 {
                     var setting = db.Setting.Where(a => a.wkey == _wkey).FirstOrDefault();
@@ -615,7 +620,7 @@ namespace app.Controllers
             if (method == "upload")
             {
                 string key = PostRequest("key");
-                var file = string.IsNullOrEmpty(key) ? null : db.FileRecord.Where(a => a.key == key).FirstOrDefault();
+                var file = string.IsNullOrEmpty(key) ? null : db.FileRecord.Where(a => a.key == key && (db.Apply.Any(p => p.wkey == _wkey && p.files.Contains("/" + key + "\"")) || db.Topic.Any(t => t.wkey == _wkey && t.files.Contains("/" + key + "\"")))).FirstOrDefault();
                 if (file != null)
                 {
                     if (string.IsNullOrEmpty(file.media_id))
@@ -678,9 +683,9 @@ namespace app.Controllers
                 var topics = new List<object>();
                 foreach (var topic in db.Topic.Where(a => a.meeting == row.id && a.wkey == row.wkey).ToList())
                 {
+                    var files = new List<object>();
                     try
                     {
-                        var files = new List<object>();
                         var setting = db.Setting.Where(a => a.wkey == _wkey).FirstOrDefault();
                         if (setting == null)
                         {
@@ -701,21 +706,21 @@ namespace app.Controllers
                                 preview = setting.file_preview == 1 ? "https://view.officeapps.live.com/op/view.aspx?src=" + StringUtil.UrlEncode("http://" + setting.webhost + down) : ""
                             });
                         }
-                        topics.Add(new
-                        {
-                            files,
-                            topic.id,
-                            topic.title,
-                            topic.content,
-                            topic.duration,
-                            topic.department,
-                            participant = StringUtil.Join((topic.participantnames + "," + topic.participantothers).SplitBy()),
-                            serial = topics.Count + 1
-                        });
                     }
                     catch
                     {
                     }
+                    topics.Add(new
+                    {
+                        files,
+                        topic.id,
+                        topic.title,
+                        topic.content,
+                        topic.duration,
+                        topic.department,
+                        participant = StringUtil.Join((topic.participantnames + "," + topic.participantothers).SplitBy()),
+                        serial = topics.Count + 1
+                    });
                 }
                 return Json(new
                 {
