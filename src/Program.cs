@@ -23,19 +23,19 @@ public class Program
     public static string access_token = "";
     public static void Main(string[] args)
     {
-        // Background loop ticking every 500 ms. tmp starts at the Unix time and rises by one per
+        // Background loop ticking every 500 ms. tick starts at the Unix time and rises by one per
         // tick, so it is a tick counter and not a clock.
         Task.Run(() =>
         {
             try
             {
-                var tmp = DateTools.GetUnix();
+                var tick = DateTools.GetUnix();
                 while (true)
                 {
                     using MyContext db = new MyContext();
                     #region 议题同步
-                    // tmp % 3 == 0 runs the topic sync once every three ticks, about every 1.5 s.
-                    if (tmp % 3 == 0)
+                    // tick % 3 == 0 runs the topic sync once every three ticks, about every 1.5 s.
+                    if (tick % 3 == 0)
                     {
                         try
                         {
@@ -46,15 +46,15 @@ public class Program
                             {
                                 if (flow.module == "apply")
                                 {
-                                    var Apply = db.Apply.Where(a => a.id == flow.module_id && a.wkey == flow.wkey).FirstOrDefault();
+                                    var apply = db.Apply.Where(a => a.id == flow.module_id && a.wkey == flow.wkey).FirstOrDefault();
                                     // If no matching application exists, the instance stays
                                     // unsynced and is checked again on every pass.
-                                    if (Apply != null)
+                                    if (apply != null)
                                     {
                                         // The topic insert and the sync mark are saved in one
                                         // SaveChanges, so they commit together.
-                                        flow.sync = tmp;
-                                        db.Add(Apply.SyncCreate(flow.id));
+                                        flow.sync = tick;
+                                        db.Add(apply.SyncCreate(flow.id));
                                         db.Update(flow);
                                         try
                                         {
@@ -76,7 +76,7 @@ public class Program
                     #endregion 议题同步
 
                     #region 消息推送
-                    if (tmp % 3 == 0)
+                    if (tick % 3 == 0)
                     {
                         try
                         {
@@ -149,7 +149,7 @@ public class Program
                                     // Storing the message id and tick marks the notice as sent, so
                                     // it is not pushed again.
                                     history.notice_msgid = result.data;
-                                    history.notice_time = tmp;
+                                    history.notice_time = tick;
                                     db.Update(history);
                                     db.SaveChanges();
                                 }
@@ -159,7 +159,7 @@ public class Program
                     }
                     #endregion 消息推送
                     // The counter advances once per tick whether or not either job ran.
-                    tmp++;
+                    tick++;
                     Task.Delay(500).Wait();
                 }
             }
@@ -193,12 +193,8 @@ public class Program
                 Console.WriteLine(ex.Message);
             }
         });
-        Task.Run(() =>
-        {
-        });
 
         var host = new WebHostBuilder()
-            .UseKestrel()
             .UseContentRoot(Directory.GetCurrentDirectory())
             .UseStartup<Startup>()
             .UseKestrel(o =>
