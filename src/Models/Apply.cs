@@ -100,30 +100,30 @@ namespace Models
         {
             // Builds the approval instance linked back to this application through module "apply"
             // and module_id. The sync loop depends on both to find the application.
-            var usernames = User.GetName(this.wkey, this.uid);
-            var tmpinstance = FlowInstance.CreateInstance(scheme, this.uid);
-            tmpinstance.wkey = this.wkey;
-            tmpinstance.module = "apply";
-            tmpinstance.module_id = id;
-            tmpinstance.module_url = "/mobile/apply?id=" + id;
+            var username = User.GetName(this.wkey, this.uid);
+            var instance = FlowInstance.CreateInstance(scheme, this.uid);
+            instance.wkey = this.wkey;
+            instance.module = "apply";
+            instance.module_id = id;
+            instance.module_url = "/mobile/apply?id=" + id;
             // The title falls back to the scheme title when no user name is found.
-            tmpinstance.title = string.IsNullOrEmpty(usernames) ? scheme.title : (usernames + "发起的" + scheme.title);
-            tmpinstance.description = "议题名称：" + title;
+            instance.title = string.IsNullOrEmpty(username) ? scheme.title : (username + "发起的" + scheme.title);
+            instance.description = "议题名称：" + title;
             // Content is listed when present. Participant names are listed only when content is
             // empty.
             if (string.IsNullOrEmpty(content)) {
                 if (!string.IsNullOrEmpty(participantnames))
                 {
-                    tmpinstance.description = tmpinstance.description + "\n参会成员：" + participantnames;
+                    instance.description = instance.description + "\n参会成员：" + participantnames;
                 }
             } else {
-                tmpinstance.description = tmpinstance.description + "\n议题内容：" + content;
+                instance.description = instance.description + "\n议题内容：" + content;
             }
             if (!string.IsNullOrEmpty(department))
             {
-                tmpinstance.description = tmpinstance.description + "\n申报部门：" + department;
+                instance.description = instance.description + "\n申报部门：" + department;
             }
-            return tmpinstance;
+            return instance;
         }
 
         /// <summary>

@@ -41,21 +41,21 @@ namespace app.Business
             lock (setting)
             {
                 using var db = new Models.MyContext();
-                var s = db.Setting.Where(a => a.wkey == wkey).FirstOrDefault();
-                if (s != null)
+                var row = db.Setting.Where(a => a.wkey == wkey).FirstOrDefault();
+                if (row != null)
                 {
                     // The anonymous object is stored as dynamic, so the getters read organ,
                     // ding_corpid, ding_appkey, ding_secret and expire by name.
-                    var sdb = new { organ = s.organ, ding_corpid = s.ding_corpid, ding_appkey = s.ding_appkey, ding_secret = s.ding_secret, expire = DateTime.Now.AddMinutes(1) };
+                    var entry = new { organ = row.organ, ding_corpid = row.ding_corpid, ding_appkey = row.ding_appkey, ding_secret = row.ding_secret, expire = DateTime.Now.AddMinutes(1) };
                     if (setting.ContainsKey(wkey))
                     {
-                        setting[wkey] = sdb;
+                        setting[wkey] = entry;
                     }
                     else
                     {
-                        setting.TryAdd(wkey, sdb);
+                        setting.TryAdd(wkey, entry);
                     }
-                    return sdb;
+                    return entry;
                 }
             }
             return null;

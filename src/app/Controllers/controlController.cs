@@ -33,10 +33,8 @@ namespace app.Controllers
         [Route("login")]
         public IActionResult login()
         {
-            var action = method;
-            if (action == "login")
+            if (method == "login")
             {
-                var ua = UserAgent.ToLower();
                 var username = PostRequest("username", "");
                 var password = PostRequest("password", "");
                 if (string.IsNullOrEmpty(username))
@@ -75,10 +73,10 @@ namespace app.Controllers
                 setting.lastlogin = DateTools.GetUnix();
                 db.Update(setting);
                 db.SaveChanges();
-                Response.Cookies.Append("session", Wlniao.Encryptor.AesEncrypt((string.IsNullOrEmpty(setting.binduserid) ? setting.manager : setting.binduserid) + "###" + (DateTools.GetUnix() + 180 * 24 * 3600), "SESSION_KEY_PLACEHOLDER", ""));
+                Response.Cookies.Append("session", Encryptor.AesEncrypt((string.IsNullOrEmpty(setting.binduserid) ? setting.manager : setting.binduserid) + "###" + (DateTools.GetUnix() + 180 * 24 * 3600), "SESSION_KEY_PLACEHOLDER", ""));
                 return Json(new { success = true, message = "管理登录成功，正在跳转" });
             }
-            else if (action == "qrtoken")
+            else if (method == "qrtoken")
             {
                 using Models.MyContext db = new Models.MyContext();
                 var code = PostRequest("code", "");
@@ -87,7 +85,7 @@ namespace app.Controllers
                 {
                     return Json(new { success = false });
                 }
-                Response.Cookies.Append("session", Wlniao.Encryptor.AesEncrypt(user.userid + "###" + (DateTools.GetUnix() + 180 * 24 * 3600), "SESSION_KEY_PLACEHOLDER", ""));
+                Response.Cookies.Append("session", Encryptor.AesEncrypt(user.userid + "###" + (DateTools.GetUnix() + 180 * 24 * 3600), "SESSION_KEY_PLACEHOLDER", ""));
                 return Json(new { success = true });
             }
             ViewBag.WeCode = _wkey;
@@ -156,7 +154,6 @@ namespace app.Controllers
             }
             else if (method == "check")
             {
-                var organ = PostRequest("organ", "");
                 var corpid = PostRequest("ding_corpid", "");
                 var agentid = PostRequest("ding_agentid", "");
                 var appkey = PostRequest("ding_appkey", "");
@@ -183,19 +180,16 @@ namespace app.Controllers
                     var token = client.GetToken(true);
                     if (string.IsNullOrEmpty(token))
                     {
-                        var statusCode = client.StatusCode();
-                        var statusInfo = client.StatusInfo();
-                        if (statusCode == 40089)
+                        if (client.StatusCode() == 40089)
                         {
                             return Json(new { message = "您填写的AppKey或AppSecret无效，请检查输入是否正确" });
                         }
-                        return Json(new { message = "应用配置无效，错误提示：" + statusInfo });
+                        return Json(new { message = "应用配置无效，错误提示：" + client.StatusInfo() });
                     }
                     var department = client.DepartmentGet("1");
                     if (department.success)
                     {
-                        organ = department.data.name;
-                        return Json(new { success = true, message = "验证通过，将在保存配置后生效", data = organ });
+                        return Json(new { success = true, message = "验证通过，将在保存配置后生效", data = department.data.name });
                     }
                     if (department.code == "60011")
                     {
@@ -218,7 +212,6 @@ namespace app.Controllers
             if (method == "pager")
             {
                 using Models.MyContext db = new Models.MyContext();
-                long now = DateTools.GetUnix();
                 Pager<dynamic> ret = new Pager<dynamic>()
                 {
                     page = GetRequestInt("page"),

@@ -27,12 +27,10 @@ namespace app.Controllers
             if (method == "pager")
             {
                 using MyContext db = new MyContext();
-                var now = Wlniao.DateTools.GetUnix();
                 var ret = new Pager<object>();
                 ret.page = GetRequestInt("page");
                 ret.size = GetRequestInt("size");
                 var key = GetRequest("key", "");
-                var mobile = GetRequestInt("mobile");
                 // The client sends start and end in milliseconds; dividing by 1000 gives Unix
                 // seconds, to match Apply.create. A value of zero or below adds no bound.
                 var start = Wlniao.Convert.ToLong(GetRequest("start", "")) / 1000;
@@ -96,8 +94,7 @@ namespace app.Controllers
                     // so far.
                     ret.message = ex.Message;
                 }
-                var retJson = JsonConvert.SerializeObject(ret);
-                return JsonStr(retJson);
+                return JsonStr(JsonConvert.SerializeObject(ret));
             }
             else
             {
@@ -106,8 +103,7 @@ namespace app.Controllers
                 // so this is moved back by three. For example, May gives 3 and June gives 6 minus
                 // 3, which is 3. Both yield an April quarter start.
                 var month = now.Month / 3 * 3;
-                var f = now.Month % 3;
-                if (f == 0)
+                if (now.Month % 3 == 0)
                 {
                     month -= 3;
                 }
@@ -147,12 +143,6 @@ namespace app.Controllers
                 return NotFound();
             }
             return PhysicalFile(path, "application/octet-stream", GetRequest("title", System.IO.Path.GetFileName(path)));
-        }
-        protected Models.MyContext db = new Models.MyContext();
-        protected override void Dispose(bool disposing)
-        {
-            db.Dispose();
-            base.Dispose(disposing);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace app.Controllers
             var nonceStr = StringUtil.CreateRndStrE(6);
             // Whole seconds since the Unix epoch in UTC, e.g. 1.5e9 seconds formats as
             // "1500000000".
-            var timeStamp = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds.ToString("F0");
+            var timeStamp = (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds.ToString("F0");
             // Outside the chat app's user agent, corpId, agentId and signature are sent as empty
             // strings, and only the timestamp and nonce carry values.
             if (UserAgent.ToLower().Contains("dingtalk"))

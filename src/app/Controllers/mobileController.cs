@@ -185,9 +185,8 @@ namespace app.Controllers
                         message = "您当前操作的记录无效"
                     });
                 }
-                FlowRuntime mp = new FlowRuntime(row);
-                string message = "";
-                message = row.NodeCancel(_sid);
+                FlowRuntime runtime = new FlowRuntime(row);
+                string message = row.NodeCancel(_sid);
                 if (string.IsNullOrEmpty(message))
                 {
                     var trans = new FlowTransition()
@@ -200,7 +199,7 @@ namespace app.Controllers
                         username = app.Business.User.GetName(_wkey, _sid),
                         instance_id = row.id,
                         from_id = row.activity_id,
-                        from_name = mp.currentNode.name,
+                        from_name = runtime.currentNode.name,
                         to_id = "",
                         to_name = "",
                         finish = 1,
@@ -237,7 +236,6 @@ namespace app.Controllers
             if (method == "reject")
             {
                 string id = PostRequest("id");
-                string content = PostRequest("content");
                 var row = string.IsNullOrEmpty(id) ? null : db.FlowInstance.Where(a => a.id == id && a.wkey == _wkey).FirstOrDefault();
                 if (row == null)
                 {
@@ -287,7 +285,6 @@ namespace app.Controllers
             if (method == "verify")
             {
                 string id = PostRequest("id");
-                string content = PostRequest("content");
                 var row = string.IsNullOrEmpty(id) ? null : db.FlowInstance.Where(a => a.id == id && a.wkey == _wkey).FirstOrDefault();
                 if (row == null)
                 {
@@ -439,21 +436,21 @@ namespace app.Controllers
                     if (!finish && row.finish < 2)
                     {
                         var activity_uidlist = row.activity_uidlist.SplitBy();
-                        string pdata = activity_uidlist.Length > 0 ? activity_uidlist[0] : row.create_uid;
-                        string pinfo = pdata == _sid ? "我" : app.Business.User.GetName(_wkey, pdata);
-                        FlowRuntime mp = new FlowRuntime(row);
-                        if (mp.currentNode != null && !string.IsNullOrEmpty(mp.currentNode.name))
+                        string uid = activity_uidlist.Length > 0 ? activity_uidlist[0] : row.create_uid;
+                        string name = uid == _sid ? "我" : app.Business.User.GetName(_wkey, uid);
+                        FlowRuntime runtime = new FlowRuntime(row);
+                        if (runtime.currentNode != null && !string.IsNullOrEmpty(runtime.currentNode.name))
                         {
-                            pinfo += " (" + mp.currentNode.name + ")";
+                            name += " (" + runtime.currentNode.name + ")";
                         }
                         datas.Add(new
                         {
                             id = "-1",
                             state = 0,
-                            userid = pdata,
+                            userid = uid,
                             remarks = "",
-                            title = pinfo,
-                            avatar = app.Business.User.GetAvatar(_wkey, pdata),
+                            title = name,
+                            avatar = app.Business.User.GetAvatar(_wkey, uid),
                             info = "处理中",
                             create = ""
                         });
@@ -469,8 +466,8 @@ namespace app.Controllers
                     string cid = GetRequest("cid");
                     string body = GetPostString();
                     object data = JsonConvert.DeserializeObject(body);
-                    ClientMessage mp = new ClientMessage(setting.ding_appkey, setting.ding_secret);
-                    var message = mp.SendToMessage(data, _sid, cid);
+                    ClientMessage client = new ClientMessage(setting.ding_appkey, setting.ding_secret);
+                    var message = client.SendToMessage(data, _sid, cid);
                     return Json(message);
                 }
                 return Json(new
@@ -593,8 +590,8 @@ namespace app.Controllers
                     var setting = db.Setting.Where(a => a.wkey == _wkey).FirstOrDefault();
                     if (setting != null)
                     {
-                        ClientCspace mp = new ClientCspace(setting.ding_appkey, setting.ding_secret);
-                        var message = mp.AddToSingleChat(_sid, setting.ding_agentid, file.media_id, file.name);
+                        ClientCspace client = new ClientCspace(setting.ding_appkey, setting.ding_secret);
+                        var message = client.AddToSingleChat(_sid, setting.ding_agentid, file.media_id, file.name);
                         if (message.success)
                         {
                             return Json(new
@@ -629,8 +626,8 @@ namespace app.Controllers
                         if (setting != null)
                         {
                             Wlniao.Dingtalk.Models.FileItem item = new Wlniao.Dingtalk.Models.FileItem(PathTool.Map(XStorage.UploadPath, file.key), file.name);
-                            ClientCspace mp = new ClientCspace(setting.ding_appkey, setting.ding_secret);
-                            var message = mp.SingleUpload(setting.ding_agentid, item);
+                            ClientCspace client = new ClientCspace(setting.ding_appkey, setting.ding_secret);
+                            var message = client.SingleUpload(setting.ding_agentid, item);
                             if (message.success)
                             {
                                 file.media_id = message.data;
