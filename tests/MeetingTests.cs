@@ -100,7 +100,7 @@ public class MeetingTests
         var all = u4.Call("/task", "pager", query: "&key=" + key);
         Assert.Equal(new[] { april.id, march20.id, march10.id }, all["rows"].Select(r => (string)r["id"]));
         Assert.Equal((0, 2), (all["rows"][0]["files"].Count(), (int)all["rows"][0]["count"]));
-        var ms = (long)day(3, 15) * 1000;
+        var ms = day(3, 15) * 1000;
         var range = u4.Call("/task", "pager", query: "&key=" + key + "&start=" + ms + "&end=" + (day(3, 20) - 43200) * 1000);
         Assert.Equal(new[] { march20.id }, range["rows"].Select(r => (string)r["id"]));
         var paged = u4.Call("/task", "pager", query: "&key=" + key + "&page=2&size=1");
